@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using DRAVEVIO.Robotics;
-using DRAVEVIO.Robotics.Controllers.EventLogDomain;
 
 namespace DRAVEVIO.Robotics.Dcl.Internal
 {

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
-using DRAVEVIO.Robotics.Diagnostics;
 using DRAVEVIO.Robotics.Exceptions;
 
 namespace DRAVEVIO.Robotics.Dcl.Internal
@@ -252,7 +251,7 @@ namespace DRAVEVIO.Robotics.Dcl.Internal
 							NetTrace.Write ("[Dcl.EventServer] - {0}\n", sub);
 							if (subItem.Active)
 							{
-								if (subItem.Type == SubscriptionType.netscan)
+								if (subItem.Type == SubscriptionType.NetScan)
 								{
 									AdaptEvent.UnsubscribeNetscan (_client, subItem.Cookie);
 								}
@@ -542,7 +541,7 @@ namespace DRAVEVIO.Robotics.Dcl.Internal
 									}
 									else
 									{
-										if (subscription.Type == SubscriptionType.netscan)
+										if (subscription.Type == SubscriptionType.NetScan)
 										{
 											res = AdaptEvent.SubscribeNetscan (client, subscription.Polltime, subscription.Userdef, ref cookie);
 										}
@@ -644,9 +643,7 @@ namespace DRAVEVIO.Robotics.Dcl.Internal
 					{
 						if (eStatus >= 0)
 						{
-							// ToInt32 throws OverflowException on 64-bit if the pointer is above
-							// 2^31; the outer catch then handles it and the string is not freed.
-							if (eData.ToInt32 () != 0)
+							if (eData != IntPtr.Zero)
 							{
 								// The length from the native side is used, and trailing NULs and
 								// line breaks are trimmed, so "abc\0\r\n" becomes "abc".
@@ -671,7 +668,7 @@ namespace DRAVEVIO.Robotics.Dcl.Internal
 						}
 						else
 						{
-							if (eData.ToInt32 () != 0)
+							if (eData != IntPtr.Zero)
 							{
 								// Error data is read up to the first NUL and then only freed; the
 								// error message passed on is built with String.Empty.
@@ -726,8 +723,10 @@ namespace DRAVEVIO.Robotics.Dcl.Internal
 				// Userdef.
 				sub.Userdef = Userdef;
 
-				CreateEventThread ();
 				SubscriptionItem subItem = AddSubscription (sub);
+				// Started after AddSubscription, whose cleanup closes the listener when it
+				// removes the last entry.
+				CreateEventThread ();
 
 				// Before Activate, the subscription is only recorded; Activate later subscribes it
 				// with the handle passed in then.
@@ -775,15 +774,14 @@ namespace DRAVEVIO.Robotics.Dcl.Internal
 			int res = 0;
 			try
 			{
-				CreateEventThread ();
-
 				sub.Userdef = Userdef;
 				SubscriptionItem subItem = AddSubscription (sub);
+				CreateEventThread ();
 
 				if (_bEnabled && !sub.Active)
 				{
 					uint cookie = 0;
-					if (sub.Type == SubscriptionType.netscan)
+					if (sub.Type == SubscriptionType.NetScan)
 					{
 						res = AdaptEvent.SubscribeNetscan (_client, sub.Polltime, sub.Userdef, ref cookie);
 					}
@@ -849,7 +847,7 @@ namespace DRAVEVIO.Robotics.Dcl.Internal
 				{
 					if (subItem.Active)
 					{
-						if (subItem.Type == SubscriptionType.netscan)
+						if (subItem.Type == SubscriptionType.NetScan)
 						{
 							AdaptEvent.UnsubscribeNetscan (_client, subItem.Cookie);
 						}
@@ -980,6 +978,7 @@ namespace DRAVEVIO.Robotics.Dcl.Internal
 
 			if (res < 0)
 			{
+				Dispose ();
 				ExceptionHelp.GenerateException (this, "EventServer", (ReturnCodeRobAPI) res, null, AdaptEvent.GetLastError (_client, res));
 			}
 		}

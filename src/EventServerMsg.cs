@@ -1,7 +1,5 @@
 using System;
 using DRAVEVIO.Robotics;
-using DRAVEVIO.Robotics.Controllers;
-using DRAVEVIO.Robotics.Diagnostics;
 using DRAVEVIO.Robotics.Exceptions;
 
 namespace DRAVEVIO.Robotics.Dcl.Internal

@@ -1,0 +1,9 @@
+namespace DRAVEVIO.Robotics
+{
+    /// <summary>
+    /// Common base class of the library's objects.
+    /// </summary>
+    public abstract class FPBase
+    {
+    }
+}
