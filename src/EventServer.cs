@@ -280,9 +280,9 @@ namespace DRAVEVIO.Robotics.Dcl.Internal
 		{
 			get
 			{
-				// Post-increment: the caller gets the current value and the next caller gets one
-				// more. This is not atomic across threads.
-				return _userdef++;
+				// Atomic post-increment: the caller gets the current value and the next caller
+				// gets one more, also across threads.
+				return Interlocked.Increment (ref _userdef) - 1;
 			}
 		}
 
@@ -623,7 +623,9 @@ namespace DRAVEVIO.Robotics.Dcl.Internal
 
 		private void GetEvents ()
 		{
-			while (_bContinue)
+			// A listener that CloseThread let go leaves its loop even when a new one has set
+			// _bContinue again.
+			while (_bContinue && _wThread == Thread.CurrentThread)
 			{
 				try
 				{
@@ -670,8 +672,8 @@ namespace DRAVEVIO.Robotics.Dcl.Internal
 						{
 							if (eData != IntPtr.Zero)
 							{
-								// Error data is read up to the first NUL and then only freed; the
-								// error message passed on is built with String.Empty.
+								// Error data is read up to the first NUL and passed on as the
+								// message's data.
 								eMsg = Marshal.PtrToStringUni (eData);
 								AdaptEvent.FreeString (eData);
 							}
@@ -692,7 +694,7 @@ namespace DRAVEVIO.Robotics.Dcl.Internal
 									{
 										NetTrace.Write ("[Dcl.EventServer] GetEvents() Exception: {0}\n", aEx);
 									}
-									EventServerMsg eServerMsg = new EventServerMsg (dtEvent, eTick, String.Empty, eStatus);
+									EventServerMsg eServerMsg = new EventServerMsg (dtEvent, eTick, eMsg, eStatus);
 									Dispatch (ref eServerMsg, userdef);
 								}
 							}
@@ -888,15 +890,15 @@ namespace DRAVEVIO.Robotics.Dcl.Internal
 		{
 			EventServer eventServer = null;
 
-			// The lock objects are created lazily without a lock; the first call must not race
-			// another first call.
+			// The lock objects are created lazily; CompareExchange keeps the first one made, so
+			// two first calls that race still lock the same objects.
 			if (_lockObj == null)
 			{
-				_lockObj = new object ();
+				Interlocked.CompareExchange (ref _lockObj, new object (), null);
 			}
 			if (_lockSubList == null)
 			{
-				_lockSubList = new object ();
+				Interlocked.CompareExchange (ref _lockSubList, new object (), null);
 			}
 
 			lock (_lockObj)

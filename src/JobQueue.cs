@@ -101,7 +101,13 @@ namespace DRAVEVIO.Robotics.Dcl.Internal
                         queue = _queues[priority];
                         lock (_queues.SyncRoot)
                         {
-                            if (queue.Count < queue.Capacity)
+                            // Read again under the lock, so a Close that ran since the check
+                            // above keeps the job out.
+                            if (!_enabled)
+                            {
+                                bSucceed = false;
+                            }
+                            else if (queue.Count < queue.Capacity)
                             {
                                 queue.Enqueue(job);
                             }

@@ -120,7 +120,7 @@ namespace DRAVEVIO.Robotics.Dcl.Internal.Tests
 
                 EventServerMsg error = asked.Next();
                 Assert.Equal(-5, error.Status);
-                Assert.Equal(string.Empty, error.Data);
+                Assert.Equal("error text", error.Data);
                 Assert.Equal("/a", error.Url);
                 Assert.Equal("after", silent.Next().Data);
                 Assert.True(silent.None());
